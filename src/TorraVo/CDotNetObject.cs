@@ -1,0 +1,677 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Windows.Forms;
+using TorraVo;
+using System.Reflection;
+using System.Drawing;
+using System.Runtime.InteropServices;
+
+namespace TorraVo
+{
+    public partial class CDotNetObject : Root
+    {
+            private readonly Dictionary<string, EventHandler> m_eventHandlers = new Dictionary<string, EventHandler>();
+            private int m_id;
+            private object m_object;
+
+            private CDotNetObject m_owner;
+            unsafe private void* pProcessAgent;
+
+            /// <summary>
+            /// Registers the proxy in the global id map at construction, so a second proxy with the
+            /// same id makes Dictionary.Add throw.
+            /// </summary>
+            public CDotNetObject(int id) 
+            {
+                this.m_id = id;
+                this.AddToIdMap();
+            }
+
+        public virtual void AddToIdMap()
+        {
+            Global.GetGlobals().g_Id2Proxy.Add(this.m_id, this);
+        }
+
+        /// <summary>
+        /// Forwards to the shared Global.CallBack keyed by this proxy's id, so every proxy type
+        /// uses one dispatch path.
+        /// </summary>
+        public override unsafe int CallBack(int command, DskParam* pParam, DskParam* pReturn, string name, ShortDskObjectId* pOid)
+        {
+            return Global.CallBack(this.GetId(), command, pParam, pReturn, name, pOid);
+        }
+
+        public virtual int DotNetType()
+        {
+            return 1;
+        }
+
+            public virtual int GetId()
+            {
+                return this.m_id;
+            }
+
+        public virtual void RemoveFromIdMap()
+        {
+            Global.GetGlobals().g_Id2Proxy.Remove(this.m_id);
+        }
+
+        public void DeleteJomObject()
+        {
+        }
+
+
+        /// <summary>
+        /// Order matters: the id entry goes first, then the object mapping, then the target is
+        /// disposed. A failure in any of these steps is logged and reported with 0x38F8, and this
+        /// proxy itself is still disposed afterwards.
+        /// </summary>
+        public void DestroyObject()
+        {
+            Exception ex = null;
+            IDisposable disposable;        
+
+                try
+                {
+                    // Remove from the Id Mapping.
+                    this.RemoveFromIdMap();
+
+                    // Captured before disposal so the mapper entry is removed using the same
+                    // reference that was registered through SetJadeOid.
+                    object targetObject = this.m_object;
+
+                    // Remove the object form the Object Mapper
+                    Global.GetGlobals().g_ObjectMapper.Remove(targetObject);
+
+                    if (this.m_object is IDisposable)
+                    {
+                        (this.m_object as IDisposable).Dispose();
+                    }
+                }
+                catch (Exception exception1)
+                {
+                    ex = exception1;
+                    Global.Log(string.Format("Failed to dispose .NET object. {0}", ex.Message));
+                    this.ReportError(ex, 0x38F8, null, null);
+                }
+
+                // Runs outside the try block, so the proxy is disposed even when disposing the
+                // target threw.
+                disposable = ((object)this as IDisposable);
+                if (disposable != null)
+                {
+                    disposable.Dispose();
+                }
+        }
+
+        //
+        // Helper methods
+        //
+        public int GetType(string AsmName, string TypName)
+        {
+            Exception exception = null;
+
+            try
+            {
+                Type objectType = System.Type.GetType(TypName + ", " + AsmName);
+                this.m_object = objectType;
+
+                if (this.m_object.Equals(null))
+                {
+                    return 0x38F1;
+                }
+            }
+            catch (Exception exception1)
+            {
+                exception = exception1;
+                Global.Log(string.Format("Failed to create .NET object. {0}", exception.Message));
+                // Returns whatever ReportError returns for code 0x38F1, rather than a fixed value.
+                return ReportError(exception, 0x38F1, null, null);
+            }
+
+            return 0;
+        }
+        
+        public EventHandler FindEvent(string key)
+        {
+            EventHandler handler = null;
+            m_eventHandlers.TryGetValue(key, out handler);
+            return handler;
+        }
+
+        public int GetDotNetId()
+        {
+            return this.m_id;
+        }
+
+            public object GetTarget()
+            {
+                return this.m_object;
+            }
+
+        public unsafe int ImplementedEvents(void* pParams, void* pReturn)
+        {
+            return this.ImplementedEvents((DskParam*)pParams, (DskParam*)pReturn);
+        }
+
+        public unsafe int Invoke(void* pParams, void* pReturn)
+        {
+            return this.Invoke((DskParam*)pParams, (DskParam*)pReturn);
+        }
+
+        /// <summary>
+        /// An existing handler for the event name is reused and only its enabled flag changes. The
+        /// host handler name is therefore taken only on the first registration.
+        /// </summary>
+        public int RegisterForEvent(string eventName, string handlerName, [MarshalAs(UnmanagedType.U1)] bool enable)
+        {
+            EventHandler eventHandler = null;
+            if (!m_eventHandlers.TryGetValue(eventName, out eventHandler))
+            {
+                eventHandler = new EventHandler(this, eventName);
+                eventHandler.jadeHandlerName = handlerName;
+                eventHandler.Initialize();
+                m_eventHandlers.Add(eventName, eventHandler);
+            }
+            eventHandler.enabled = enable;
+
+            return 0;
+        }
+
+        public int ReportError(int jadeError, string pItem)
+        {
+            return this.ReportError(null, jadeError, pItem, null);
+        }
+
+        public void SetTarget(object obj)
+        {
+            this.m_object = obj;
+        }
+
+        public void SetDotNetId(int id)
+        {
+            this.m_id = id;
+        }
+
+        public void SetJadeOid(ManagedShortOid pRuntimeOid)
+        {
+            Global.GetGlobals().g_ObjectMapper.Add(m_object, pRuntimeOid);
+        }
+
+        /// <summary>
+        /// Packs the color as 0x00BBGGRR with alpha dropped. For example, R=0x12, G=0x34, B=0x56
+        /// gives 0x00563412. A target that is not a Color throws InvalidCastException, which is
+        /// reported as 0x38F3.
+        /// </summary>
+        public unsafe int GetColor(uint* color)
+        {
+            Exception exception = null;
+            object obj2 = null;
+
+            try
+            {
+                obj2 = this.m_object;
+                System.Drawing.Color drawing = (System.Drawing.Color)obj2;
+                *color = (uint)(drawing.R | (drawing.G << 8) | (drawing.B << 16));
+            }
+            catch (SystemException exception1)
+            {
+                exception = exception1;
+                return this.ReportError(exception, 0x38F3, null, null);
+            }
+
+            return 0;
+        }
+
+        /// <summary>
+        /// The target must be a Font. Any other type throws on the cast and is reported as 0x38F3,
+        /// leaving the ref arguments unchanged.
+        /// </summary>
+        public int GetFont(ref string fontName, ref float pointSize, ref bool bold, ref bool italic, ref bool strikeout, ref bool underline)
+        {
+            Exception exception = null;
+
+            try
+            {
+                object objInstance = this.m_object;
+                Font font1 = (Font)objInstance;
+                fontName = font1.Name;
+                pointSize = font1.SizeInPoints;
+                bold = font1.Bold;
+                italic = font1.Italic;
+                strikeout = font1.Strikeout;
+                underline = font1.Underline;
+            }
+            catch (SystemException exception1)
+            {
+                exception = exception1;
+                return ReportError(exception, 0x38F3, null, null);
+            }
+
+            return 0;
+        }
+
+        /// <summary>
+        /// Only primitives, DateTime, string, decimal and byte arrays are copied into the
+        /// parameter. Any other type returns 0x38F3 without calling ReportError.
+        /// </summary>
+        public unsafe int GetBoxed(DskParam* dp)
+        {
+            Exception exception = null;
+            object obj2 = null;
+
+            try
+            {
+                obj2 = this.m_object;
+
+                // Copy primitive value types, DateTime, String, and Decimal by value.
+                System.Type type = obj2.GetType();
+                    if (
+                        type.IsPrimitive ||
+                        (type == typeof(System.DateTime)) ||
+                        (type == typeof(string)) ||
+                        (type == typeof(Decimal))
+                        )
+                    {
+                        Convert converter = new Convert(null);
+                        converter.ToDskParam(obj2, dp);
+                        return 0;
+                    }
+
+                    // Copy primitive arrays of byte by value.
+                    if (type.IsArray && (type.GetElementType() == typeof(byte)))
+                    {
+                        Convert converter2 = new Convert(null);
+                        converter2.ArrayToDskParam(obj2, dp);
+                        return 0;
+                    }
+
+                    // Return an error for everything else.
+                    return 0x38F3;
+                }
+                catch (SystemException exception1)
+                {
+                    exception = exception1;
+                    return this.ReportError(exception, 0x38F3, null, null);
+                }
+            }
+
+        public int EndAllEvents()
+        {
+            string key = null;
+            List<string> list = null;
+
+            // The keys are copied first because UnRegisterForEvent removes entries, and removing
+            // while enumerating the dictionary would throw.
+            list = new List<string>(m_eventHandlers.Keys);
+
+            foreach (string s in list)
+            {
+                key = s;
+                this.UnRegisterForEvent(key);
+            }
+
+            return 0;
+        }
+
+        /// <summary>
+        /// Disables the handler before detaching it and dropping it from the map. An unknown name
+        /// is ignored and still returns 0.
+        /// </summary>
+        public int UnRegisterForEvent(string eventName)
+        {
+            EventHandler eventHandler = null;
+            if (m_eventHandlers.TryGetValue(eventName, out eventHandler))
+            {
+                eventHandler.enabled = false;
+                eventHandler.RemoveDynamicEventHandler();
+                m_eventHandlers.Remove(eventName);
+            }
+
+            return 0;
+        }
+
+        /// <summary>
+        /// The member name may carry a suffix after the first space. The suffix is either a
+        /// parenthesised parameter type list, or a metadata token used to choose between overloads.
+        /// </summary>
+        unsafe private int InvokeMethod(Type objType, object obj, string memberName, Convert converter, DskParam* pParams, DskParam* pReturn)
+        {
+            MethodInfo method;
+            BindingFlags findFlags;
+            ushort methodArgCount;
+            string[] ssParams;
+            char[] separators;
+            object[] aArgs;
+            Type[] aTypeList;
+            int index;
+            int iResult;
+            int methodIdx;
+            int mem_offset;
+            int e;
+            string typeNumber;
+            string sCpos;
+            ParameterInfo[] paramInfos;
+            MethodInfo[] methodInfos;
+            MethodInfo methodItem;
+            DskParam* param1;
+            void* handle;
+            object boxedResult;
+            typeNumber = null;
+            paramInfos = null;
+            methodInfos = null;
+            methodItem = null;
+            ssParams = null;
+            separators = null;
+            boxedResult = null;
+            sCpos = null;
+
+            //
+            // Get the method.
+            //
+            methodIdx = memberName.IndexOf(' ');
+            // A space at index 0 is not treated as a separator, so the whole name is used as the
+            // member name.
+            if(methodIdx > 0)
+            {
+                mem_offset = methodIdx +1;
+                typeNumber = memberName.Substring(mem_offset);
+                sCpos = typeNumber;
+                memberName = memberName.Substring(0, methodIdx);
+            }
+
+            findFlags = BindingFlags.Static | BindingFlags.Instance | BindingFlags.Public | BindingFlags.InvokeMethod; ;
+
+            method = null;
+
+            // Get the number of method parameters
+            methodArgCount = *((ushort*)((byte*)pParams + 8));
+            // The count at byte offset 8 includes three leading entries that are not method
+            // arguments, so they are subtracted.
+            methodArgCount -= 3;
+
+            // Find the MethodInfo for the .NET method and invoke it.
+            aArgs = new object[methodArgCount];
+            aTypeList = new Type[methodArgCount];
+            
+            // A bracketed suffix selects the overload by parameter types. Any other suffix is kept
+            // in typeNumber for the metadata-token lookup.
+            if (sCpos != null && sCpos.StartsWith("("))
+            {
+                // We need to parse the string encoding the types of the parameters.
+                // The string is a semicolon or comma delimited list of type names or System.TypeCode numbers.
+                separators = new char[] { ';' };
+                // trim the brackets
+                sCpos = sCpos.Substring(1, sCpos.Length - 2);
+
+                if (sCpos.Length > 0)
+                {
+                    ssParams = sCpos.Split(separators);
+                    // The list is split on ';' first and retried with ','. It is rejected only
+                    // when neither split yields exactly one entry per argument.
+                    if (ssParams.Length != methodArgCount)
+                    {
+                        separators = new char[] { ',' };
+                        ssParams = sCpos.Split(separators);
+                        if (ssParams.Length != methodArgCount)
+                        {
+                            e = ReportError(null, 0x38F0, null, "Parameter type and number mismatch");
+
+                            return e;
+                        }
+                    }
+                    // Make a list of the types of the parameters.
+                    for (index = 0; index < methodArgCount; ++index)
+                    {
+                        // An entry that is not a resolvable type name is parsed as a
+                        // System.TypeCode number. For example, "9" becomes Int32 and resolves to
+                        // System.Int32. Non-numeric text makes Int32.Parse throw.
+                        aTypeList[index] = System.Type.GetType(ssParams[index]);
+                        if (aTypeList[index] == null)
+                        {
+                            typeNumber = System.Enum.GetName(typeof(System.TypeCode), System.Int32.Parse(ssParams[index]));
+                            if (typeNumber != null)
+                            {
+                                aTypeList[index] = System.Type.GetType("System." + typeNumber);
+                            }
+                        }
+                    }
+                    for (index = 0; index < methodArgCount; ++index)
+                    {
+                        // Create .NET objects and boxed value types for what ever was passed in pParams.
+                        converter.FromDskParam(ref aArgs[index], aTypeList[index], *((int*)pParams + 4 + 3 + index));
+
+                        if ((aArgs[index] != null))
+                        {
+                            // The declared type is replaced by the runtime type of the converted
+                            // value, so GetMethod matches against what will actually be passed.
+                            aTypeList[index] = aArgs[index].GetType();
+                        }
+                    }
+                }
+                // With an empty "()" list, no arguments are converted and the lookup uses an empty
+                // type array.
+                method = objType.GetMethod(memberName, findFlags, null, aTypeList, null);
+            }
+            else
+            {
+                try
+                {
+                    method = objType.GetMethod(memberName, findFlags);
+                }
+                catch (System.Reflection.AmbiguousMatchException )
+                {
+                    // Without a metadata token the overload cannot be chosen.
+                    if (typeNumber == null) { throw; }
+                    // The suffix is compared with MetadataToken to pick exactly one overload. A
+                    // non-numeric suffix makes ToInt32 throw here.
+                    Int32 jomChoice = System.Convert.ToInt32(typeNumber);
+                    methodInfos = objType.GetMethods(findFlags);
+
+                    for (index = 0; index < methodInfos.Length; ++index)
+                    {
+                        methodItem = methodInfos[index];
+                        if (methodItem.MetadataToken == jomChoice)
+                        {
+                            method = methodItem;
+                            break;
+                        }
+                    }
+                }
+                if (method != null)
+                {
+                     paramInfos = null;
+                    paramInfos = method.GetParameters();
+
+                    // This path assumes the chosen method has at least methodArgCount parameters
+                    // and converts each argument to the declared parameter type.
+                    for (iResult = 0; iResult < methodArgCount; ++iResult)
+                    {
+                        // Create the parameters.
+                        converter.FromDskParam(ref aArgs[iResult], paramInfos[iResult].ParameterType, *((int*)pParams + 4 + 3 + iResult));
+                    }
+                }
+            }
+
+            // Invoke the method.
+            if (method == null)
+            {
+                e = ReportError(null, 0x38EE, null, null);
+            }
+            else
+            {
+                // Invoke the method.
+                handle = null;
+                try
+                {
+                    // The call runs between CreateFiber and DeleteFiber, and the finally block
+                    // deletes the handle even when Invoke throws.
+                    handle = Module1.CreateFiber();
+
+                    boxedResult = method.Invoke(obj, aArgs);
+                }
+                finally
+                {
+                    Module1.DeleteFiber(handle);
+                }
+
+                // Copy back all the by-reference parameters.
+                for (index = 0; index < methodArgCount; ++index)
+                {
+                    param1 = (DskParam*)*((int*)pParams + 4 + 3 + index);
+                    // Only parameters whose byte at offset 2 is 2 or 3 are written back, so
+                    // changes made by the method to by-reference arguments reach the host.
+                    if ((*((byte*)param1 + 2) == 2) || (*((byte*)param1 + 2) == 3))
+                    {
+                        converter.ToDskParam(aArgs[index], param1);
+                    }
+                }
+
+                // Copy the returned object.
+                if (pReturn != null)
+                {
+                    // A null pReturn means the caller does not want the result, and it is
+                    // discarded.
+                    converter.ToDskParam(boxedResult, pReturn);
+                }
+
+                e = 0;
+            }
+
+            return e;
+        }
+
+        /// <summary>
+        /// Resolves the overload against the runtime type of the instance. obj must be non-null.
+        /// </summary>
+        unsafe private int InvokeMethod(object obj, string memberName, Convert converter, DskParam* pParams, DskParam* pReturn)
+        {
+            Type objType = null;
+            objType = obj.GetType();
+            return this.InvokeMethod(objType, obj, memberName, converter, pParams, pReturn);
+        }
+    }
+
+    /// <summary>
+    /// Add and Remove are serialised on a static lock shared by every ControlMap. Reads and other
+    /// Dictionary members take no lock.
+    /// </summary>
+    [DefaultMember("Item")]
+    public class ControlMap : Dictionary<int, CDotNetControl>
+    {
+        public ControlMap()
+        {
+        }
+            static object syncObject = new object();
+        public void Add(int key, CDotNetControl value)
+        {
+            try
+            {
+                Monitor.Enter(syncObject);
+                base.Add(key, value);
+            }
+            finally
+            {
+                Monitor.Exit(syncObject);
+            }
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public bool Remove(int key)
+        {
+            bool flag;
+            try
+            {
+                Monitor.Enter(syncObject);
+                flag = base.Remove(key);
+            }
+            finally
+            {
+                Monitor.Exit(syncObject);
+            }
+            return flag;
+        }
+
+    }
+
+    /// <summary>
+    /// Add and Remove are serialised on a static lock shared by every ObjectMap. Indexer reads are
+    /// not locked.
+    /// </summary>
+    [DefaultMember("Item")]
+    public class ObjectMap : Dictionary<int, CDotNetObject>
+    {
+        public ObjectMap()
+        {
+        }
+            static object syncObject = new object();
+        public void Add(int key, CDotNetObject value)
+        {
+            try
+            {
+                Monitor.Enter(syncObject);
+                base.Add(key, value);
+            }
+            finally
+            {
+                Monitor.Exit(syncObject);
+            }
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public bool Remove(int key)
+        {
+            bool flag;
+            try
+            {
+                Monitor.Enter(syncObject);
+                flag = base.Remove(key);
+            }
+            finally
+            {
+                Monitor.Exit(syncObject);
+            }
+            return flag;
+        }
+    }
+
+
+    public class EventData
+    {
+        public CDotNetObject obj;
+        public EventHandler eventHandler;
+        public string eventName;
+        public int id;
+        public bool guiEvent;
+        public object[] args;
+        public AutoResetEvent autoResetEvent;
+    }
+
+
+    /// <summary>
+    /// Process-wide singleton holding the id-to-proxy maps and the object-to-host-oid mapper. Every
+    /// proxy and Convert instance reaches the same maps through GetGlobals.
+    /// </summary>
+    public class Global
+    {
+        public readonly ObjectMap g_Id2Proxy = new ObjectMap();
+        public readonly ControlMap g_ControlId2Proxy = new ControlMap();
+        public readonly Obj2Jom g_ObjectMapper = new Obj2Jom();
+
+        private Global()
+        {
+        }
+
+        public static Global GetGlobals()
+        {
+            return m_oneAndOnly;
+        }
+        /// <summary>
+        /// Created by the static initialiser, so GetGlobals always returns the same instance.
+        /// </summary>
+        private static Global m_oneAndOnly = new Global();
+
+        public static object syncObject = new object();
+    }
+}

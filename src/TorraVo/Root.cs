@@ -1,0 +1,22 @@
+namespace TorraVo
+{
+    public abstract class Root
+    {
+        private uint m_threadId;
+
+        /// <summary>
+        /// The value from Module1.GetTickCount is captured once at construction and returned
+        /// unchanged by GetCreatingThread.
+        /// </summary>
+        public Root()
+        {
+            this.m_threadId = Module1.GetTickCount();
+        }
+        abstract unsafe public int CallBack(int command, DskParam* pParam, DskParam* pRetn, string name, ShortDskObjectId* pOid);
+
+        public uint GetCreatingThread()
+        {
+            return this.m_threadId;
+        }
+    }
+}
