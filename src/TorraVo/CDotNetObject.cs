@@ -61,6 +61,17 @@ namespace TorraVo
         {
         }
 
+        /// <summary>
+        /// Asks the host for a new object standing for obj and maps obj to it.
+        /// </summary>
+        public unsafe ManagedShortOid CreateJomObject(object obj)
+        {
+            ShortDskObjectId oid = new ShortDskObjectId();
+            this.CallBack(CallBackCommand.NewObject, null, null, obj.GetType().FullName, &oid);
+            Convert.AddMapping(obj, &oid);
+            return new ManagedShortOid(&oid);
+        }
+
 
         /// <summary>
         /// Order matters: the id entry goes first, then the object mapping, then the target is
@@ -155,9 +166,38 @@ namespace TorraVo
             return this.ImplementedEvents((DskParam*)pParams, (DskParam*)pReturn);
         }
 
+        /// <summary>
+        /// Writes the names of the public events of the target's type, or of the target itself
+        /// when it is a Type, into pReturn as one string separated by ';'.
+        /// </summary>
+        public unsafe int ImplementedEvents(DskParam* pParams, DskParam* pReturn)
+        {
+            Type type = (this.m_object as Type) ?? this.m_object.GetType();
+            string names = string.Join(";", Array.ConvertAll(type.GetEvents(), ev => ev.Name));
+            new Convert(null).ToDskParam(names, pReturn);
+            return 0;
+        }
+
         public unsafe int Invoke(void* pParams, void* pReturn)
         {
             return this.Invoke((DskParam*)pParams, (DskParam*)pReturn);
+        }
+
+        /// <summary>
+        /// Entry 0 of the list is the member name. A target that is a Type, as GetType sets it,
+        /// takes a static call.
+        /// </summary>
+        public unsafe int Invoke(DskParam* pParams, DskParam* pReturn)
+        {
+            DskParam* pName = (DskParam*)*((int*)pParams + 4);
+            string memberName = StringConverter.CharacterToString((sbyte*)pName->value);
+            Convert converter = new Convert(this.CreateJomObject);
+            Type type = this.m_object as Type;
+            if (type != null)
+            {
+                return this.InvokeMethod(type, null, memberName, converter, pParams, pReturn);
+            }
+            return this.InvokeMethod(this.m_object, memberName, converter, pParams, pReturn);
         }
 
         /// <summary>
@@ -182,6 +222,20 @@ namespace TorraVo
         public int ReportError(int jadeError, string pItem)
         {
             return this.ReportError(null, jadeError, pItem, null);
+        }
+
+        /// <summary>
+        /// Sends the error code to the host as an Integer, named by the message, else the
+        /// exception's message, else pItem, and returns the host's answer.
+        /// </summary>
+        public unsafe int ReportError(Exception ex, int jadeError, string pItem, string message)
+        {
+            DskParam error = new DskParam();
+            error.format = DskFormat.Integer;
+            error.usage = 1;
+            error.value = jadeError;
+            string name = message ?? (ex != null ? ex.Message : pItem);
+            return this.CallBack(CallBackCommand.Error, &error, null, name, null);
         }
 
         public void SetTarget(object obj)
@@ -659,6 +713,13 @@ namespace TorraVo
         public readonly ControlMap g_ControlId2Proxy = new ControlMap();
         public readonly Obj2Jom g_ObjectMapper = new Obj2Jom();
 
+        /// <summary>
+        /// The host's callback, set by the host when it loads the bridge.
+        /// </summary>
+        public HostCallBack g_CallBack;
+
+        public unsafe delegate int HostCallBack(int id, int command, DskParam* pParam, DskParam* pReturn, string name, ShortDskObjectId* pOid);
+
         private Global()
         {
         }
@@ -673,5 +734,21 @@ namespace TorraVo
         private static Global m_oneAndOnly = new Global();
 
         public static object syncObject = new object();
+
+        /// <summary>
+        /// Hands the call to the host's callback, one call at a time, and returns its answer.
+        /// </summary>
+        public static unsafe int CallBack(int id, int command, DskParam* pParam, DskParam* pReturn, string name, ShortDskObjectId* pOid)
+        {
+            lock (syncObject)
+            {
+                return m_oneAndOnly.g_CallBack(id, command, pParam, pReturn, name, pOid);
+            }
+        }
+
+        public static void Log(string message)
+        {
+            Console.Error.WriteLine(message);
+        }
     }
 }

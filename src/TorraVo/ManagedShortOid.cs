@@ -33,6 +33,15 @@ namespace TorraVo
             this.m_thread = Thread.CurrentThread.ManagedThreadId;
         }
 
+        /// <summary>
+        /// Writes this oid into the host's ShortDskObjectId.
+        /// </summary>
+        public unsafe void CopyTo(ShortDskObjectId* pOid)
+        {
+            pOid->classNo = this.m_class;
+            pOid->instNo = (uint)this.m_inst;
+        }
+
         public ManagedShortOid(uint classId, ulong instNo)
         {
             this.m_class = classId;
