@@ -31,7 +31,7 @@ internal static unsafe class Module1
     // under 16, else a heap buffer whose address is at byte 0; the size at byte 16.
     private static byte* Chars(std.NativeBlock* block)
     {
-        return Capacity(block) < 16 ? (byte*)block : *(byte**)block;
+        return *Capacity(block) < 16 ? (byte*)block : *(byte**)block;
     }
 
     private static uint* Size(std.NativeBlock* block)
@@ -39,18 +39,18 @@ internal static unsafe class Module1
         return (uint*)((byte*)block + 16);
     }
 
-    private static uint Capacity(std.NativeBlock* block)
+    private static uint* Capacity(std.NativeBlock* block)
     {
-        return *(uint*)((byte*)block + 20);
+        return (uint*)((byte*)block + 20);
     }
 
     public static void end(std.NativeBlock* block, bool built, uint newSize)
     {
-        if (built && Capacity(block) >= 16)
+        if (built && *Capacity(block) >= 16)
         {
             Marshal.FreeHGlobal((IntPtr)(*(byte**)block));
         }
-        *(uint*)((byte*)block + 20) = 15;
+        *Capacity(block) = 15;
         *Size(block) = newSize;
         ((byte*)block)[newSize] = 0;
     }
@@ -61,7 +61,7 @@ internal static unsafe class Module1
         if (n >= 16)
         {
             *(byte**)target = (byte*)Marshal.AllocHGlobal((int)n + 1);
-            *(uint*)((byte*)target + 20) = n;
+            *Capacity(target) = n;
         }
         byte* chars = Chars(target);
         Buffer.MemoryCopy(Chars(source) + pos, chars, n, n);
