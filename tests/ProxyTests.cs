@@ -110,6 +110,9 @@ namespace TorraVo.Tests
             mapper.Add(second, oid);
             Assert.Same(second, mapper.Get(oid));
             Assert.True(mapper.Get(first).IsNullOid());
+
+            mapper.Add(second, oid);
+            Assert.Equal(oid, mapper.Get(second));
         }
     }
 }

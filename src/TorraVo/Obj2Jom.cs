@@ -48,9 +48,11 @@ namespace TorraVo
                 catch (System.ArgumentException)
                 {
                     // Releases the reference held for the previous object under this oid and drops
-                    // its reverse entry.
+                    // its reverse entry, then sets this object's reverse entry again, as it may be
+                    // the same object.
                     Remove(oid);
                     OidColl.Add(oid, p);
+                    ObjColl[p] = oid;
                 }
 
             }
