@@ -8,11 +8,6 @@ internal static unsafe class Module1
     /// <summary>The count that means "all the rest of the source" for enb.</summary>
     public const uint akt = uint.MaxValue;
 
-    public static uint GetTickCount()
-    {
-        return (uint)Environment.TickCount;
-    }
-
     /// <summary>A small block that stands for the fiber; DeleteFiber frees it.</summary>
     public static void* CreateFiber()
     {

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
+using System.Threading;
 using TorraVo;
 using Xunit;
 
@@ -77,9 +78,10 @@ namespace TorraVo.Tests
         }
 
         [Fact]
-        public void ASecondProxyWithAUsedIdThrows()
+        public void AProxyKeepsItsCreatingThreadAndASecondWithAUsedIdThrows()
         {
             CDotNetObject proxy = Proxy(null);
+            Assert.Equal((uint)Thread.CurrentThread.ManagedThreadId, proxy.GetCreatingThread());
             Assert.Throws<ArgumentException>(() => new CDotNetObject(proxy.GetId()));
             Assert.Same(proxy, Global.GetGlobals().g_Id2Proxy[proxy.GetId()]);
         }

@@ -5,12 +5,12 @@ namespace TorraVo
         private uint m_threadId;
 
         /// <summary>
-        /// The value from Module1.GetTickCount is captured once at construction and returned
+        /// The creating thread's managed id is captured once at construction and returned
         /// unchanged by GetCreatingThread.
         /// </summary>
         public Root()
         {
-            this.m_threadId = Module1.GetTickCount();
+            this.m_threadId = (uint)System.Threading.Thread.CurrentThread.ManagedThreadId;
         }
         abstract unsafe public int CallBack(int command, DskParam* pParam, DskParam* pRetn, string name, ShortDskObjectId* pOid);
 
