@@ -10,17 +10,16 @@ namespace TorraVo.Tests
     public unsafe class ProxyTests : TestHost
     {
         [Fact]
-        public void GetTypeBindsTheTypeAndReportsAnUnknownOne()
+        public void GetTypeBindsTheTypeAndAnswers0x38F1ForAnUnknownOne()
         {
             CDotNetObject proxy = Proxy(null);
             Assert.Equal(0, proxy.GetType("System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089", "System.Timers.Timer"));
             Assert.Same(typeof(System.Timers.Timer), proxy.GetTarget());
             Assert.Empty(Calls);
 
-            Assert.Equal(ErrorAnswer, proxy.GetType("mscorlib", "System.NoSuchType"));
-            HostCall error = Assert.Single(Calls);
-            Assert.Equal(CallBackCommand.Error, error.Command);
-            Assert.Equal(0x38F1, error.Value);
+            Assert.Equal(0x38F1, proxy.GetType("mscorlib", "System.NoSuchType"));
+            Assert.Null(proxy.GetTarget());
+            Assert.Empty(Calls);
         }
 
         [Fact]

@@ -128,7 +128,7 @@ namespace TorraVo
                 Type objectType = System.Type.GetType(TypName + ", " + AsmName);
                 this.m_object = objectType;
 
-                if (this.m_object.Equals(null))
+                if (this.m_object == null)
                 {
                     return 0x38F1;
                 }
