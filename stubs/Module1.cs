@@ -5,8 +5,8 @@ using System.Runtime.InteropServices;
 
 internal static unsafe class Module1
 {
-    /// <summary>The count that means "all the rest of the source" for enb.</summary>
-    public const uint akt = uint.MaxValue;
+    /// <summary>The count that means "all the rest of the source" for Assign.</summary>
+    public const uint Remainder = uint.MaxValue;
 
     /// <summary>A small block that stands for the fiber; DeleteFiber frees it.</summary>
     public static void* CreateFiber()
@@ -39,7 +39,7 @@ internal static unsafe class Module1
         return (uint*)((byte*)block + 20);
     }
 
-    public static void end(std.NativeBlock* block, bool built, uint newSize)
+    public static void Reset(std.NativeBlock* block, bool built, uint newSize)
     {
         if (built && *Capacity(block) >= 16)
         {
@@ -50,7 +50,7 @@ internal static unsafe class Module1
         ((byte*)block)[newSize] = 0;
     }
 
-    public static void enb(std.NativeBlock* target, std.NativeBlock* source, uint pos, uint count)
+    public static void Assign(std.NativeBlock* target, std.NativeBlock* source, uint pos, uint count)
     {
         uint n = Math.Min(count, *Size(source) - pos);
         if (n >= 16)

@@ -15,15 +15,15 @@ namespace std
         {
             *((int*) (((byte*) target) + 0x10)) = 0;
             *((int*) (((byte*) target) + 20)) = 0;
-            Module1.end(target, false, 0);
-            Module1.enb(target, source, (uint) 0, Module1.akt);
+            Module1.Reset(target, false, 0);
+            Module1.Assign(target, source, (uint) 0, Module1.Remainder);
         }
 
         [SpecialName]
         public static unsafe void Destruct(NativeBlock* block)
         {
-            // Passes true where CopyConstruct passes false to the same Module1.end call.
-            Module1.end(block, true, 0);
+            // Passes true where CopyConstruct passes false to the same Module1.Reset call.
+            Module1.Reset(block, true, 0);
         }
     }
 }
