@@ -201,22 +201,22 @@ namespace TorraVo
             {
                 switch (format)
                 {
-                    case 3:
+                    case DskFormat.Object:
                         return "Object";
 
-                    case 4:
+                    case DskFormat.Integer:
                         return "Integer";
 
-                    case 5:
+                    case DskFormat.Any:
                         return "Any";
 
-                    case 7:
+                    case DskFormat.Boolean:
                         return "Boolean";
 
-                    case 18:
+                    case DskFormat.Timestamp:
                         return "Timestamp";
 
-                    case 51:
+                    case DskFormat.StringUtf8:
                         return "StringUtf8";
 
                 }
