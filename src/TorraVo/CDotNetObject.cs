@@ -80,36 +80,30 @@ namespace TorraVo
         /// </summary>
         public void DestroyObject()
         {
-            Exception ex = null;
-            IDisposable disposable;        
+            IDisposable disposable;
 
                 try
                 {
                     // Remove from the Id Mapping.
                     this.RemoveFromIdMap();
 
-                    // Captured before disposal so the mapper entry is removed using the same
-                    // reference that was registered through SetJadeOid.
-                    object targetObject = this.m_object;
-
-                    // Remove the object form the Object Mapper
-                    Global.GetGlobals().g_ObjectMapper.Remove(targetObject);
+                    // Remove the object from the Object Mapper
+                    Global.GetGlobals().g_ObjectMapper.Remove(this.m_object);
 
                     if (this.m_object is IDisposable)
                     {
                         (this.m_object as IDisposable).Dispose();
                     }
                 }
-                catch (Exception exception1)
+                catch (Exception ex)
                 {
-                    ex = exception1;
                     Global.Log(string.Format("Failed to dispose .NET object. {0}", ex.Message));
                     this.ReportError(ex, 0x38F8, null, null);
                 }
 
                 // Runs outside the try block, so the proxy is disposed even when disposing the
                 // target threw.
-                disposable = ((object)this as IDisposable);
+                disposable = this as IDisposable;
                 if (disposable != null)
                 {
                     disposable.Dispose();
@@ -121,21 +115,17 @@ namespace TorraVo
         //
         public int GetType(string AsmName, string TypName)
         {
-            Exception exception = null;
-
             try
             {
-                Type objectType = System.Type.GetType(TypName + ", " + AsmName);
-                this.m_object = objectType;
+                this.m_object = System.Type.GetType(TypName + ", " + AsmName);
 
                 if (this.m_object == null)
                 {
                     return 0x38F1;
                 }
             }
-            catch (Exception exception1)
+            catch (Exception exception)
             {
-                exception = exception1;
                 Global.Log(string.Format("Failed to create .NET object. {0}", exception.Message));
                 // Returns whatever ReportError returns for code 0x38F1, rather than a fixed value.
                 return ReportError(exception, 0x38F1, null, null);
@@ -260,18 +250,13 @@ namespace TorraVo
         /// </summary>
         public unsafe int GetColor(uint* color)
         {
-            Exception exception = null;
-            object obj2 = null;
-
             try
             {
-                obj2 = this.m_object;
-                System.Drawing.Color drawing = (System.Drawing.Color)obj2;
-                *color = (uint)(drawing.R | (drawing.G << 8) | (drawing.B << 16));
+                Color value = (Color)this.m_object;
+                *color = (uint)(value.R | (value.G << 8) | (value.B << 16));
             }
-            catch (SystemException exception1)
+            catch (SystemException exception)
             {
-                exception = exception1;
                 return this.ReportError(exception, 0x38F3, null, null);
             }
 
@@ -284,22 +269,18 @@ namespace TorraVo
         /// </summary>
         public int GetFont(ref string fontName, ref float pointSize, ref bool bold, ref bool italic, ref bool strikeout, ref bool underline)
         {
-            Exception exception = null;
-
             try
             {
-                object objInstance = this.m_object;
-                Font font1 = (Font)objInstance;
-                fontName = font1.Name;
-                pointSize = font1.SizeInPoints;
-                bold = font1.Bold;
-                italic = font1.Italic;
-                strikeout = font1.Strikeout;
-                underline = font1.Underline;
+                Font font = (Font)this.m_object;
+                fontName = font.Name;
+                pointSize = font.SizeInPoints;
+                bold = font.Bold;
+                italic = font.Italic;
+                strikeout = font.Strikeout;
+                underline = font.Underline;
             }
-            catch (SystemException exception1)
+            catch (SystemException exception)
             {
-                exception = exception1;
                 return ReportError(exception, 0x38F3, null, null);
             }
 
@@ -312,15 +293,10 @@ namespace TorraVo
         /// </summary>
         public unsafe int GetBoxed(DskParam* dp)
         {
-            Exception exception = null;
-            object obj2 = null;
-
             try
             {
-                obj2 = this.m_object;
-
                 // Copy primitive value types, DateTime, String, and Decimal by value.
-                System.Type type = obj2.GetType();
+                System.Type type = this.m_object.GetType();
                     if (
                         type.IsPrimitive ||
                         (type == typeof(System.DateTime)) ||
@@ -328,41 +304,32 @@ namespace TorraVo
                         (type == typeof(Decimal))
                         )
                     {
-                        Convert converter = new Convert(null);
-                        converter.ToDskParam(obj2, dp);
+                        new Convert(null).ToDskParam(this.m_object, dp);
                         return 0;
                     }
 
                     // Copy primitive arrays of byte by value.
                     if (type.IsArray && (type.GetElementType() == typeof(byte)))
                     {
-                        Convert converter2 = new Convert(null);
-                        converter2.ArrayToDskParam(obj2, dp);
+                        new Convert(null).ArrayToDskParam(this.m_object, dp);
                         return 0;
                     }
 
                     // Return an error for everything else.
                     return 0x38F3;
                 }
-                catch (SystemException exception1)
+                catch (SystemException exception)
                 {
-                    exception = exception1;
                     return this.ReportError(exception, 0x38F3, null, null);
                 }
             }
 
         public int EndAllEvents()
         {
-            string key = null;
-            List<string> list = null;
-
             // The keys are copied first because UnRegisterForEvent removes entries, and removing
             // while enumerating the dictionary would throw.
-            list = new List<string>(m_eventHandlers.Keys);
-
-            foreach (string s in list)
+            foreach (string key in new List<string>(m_eventHandlers.Keys))
             {
-                key = s;
                 this.UnRegisterForEvent(key);
             }
 
@@ -601,9 +568,7 @@ namespace TorraVo
         /// </summary>
         unsafe private int InvokeMethod(object obj, string memberName, Convert converter, DskParam* pParams, DskParam* pReturn)
         {
-            Type objType = null;
-            objType = obj.GetType();
-            return this.InvokeMethod(objType, obj, memberName, converter, pParams, pReturn);
+            return this.InvokeMethod(obj.GetType(), obj, memberName, converter, pParams, pReturn);
         }
     }
 
