@@ -362,47 +362,43 @@ namespace TorraVo
             MethodInfo method;
             BindingFlags findFlags;
             ushort methodArgCount;
-            string[] ssParams;
+            string[] typeNames;
             char[] separators;
             object[] aArgs;
             Type[] aTypeList;
             int index;
-            int iResult;
-            int methodIdx;
-            int mem_offset;
+            int spaceIndex;
             int e;
             string typeNumber;
-            string sCpos;
+            string typeList;
             ParameterInfo[] paramInfos;
             MethodInfo[] methodInfos;
             MethodInfo methodItem;
-            DskParam* param1;
+            DskParam* param;
             void* handle;
             object boxedResult;
             typeNumber = null;
             paramInfos = null;
             methodInfos = null;
             methodItem = null;
-            ssParams = null;
             separators = null;
             boxedResult = null;
-            sCpos = null;
+            typeList = null;
 
             //
             // Get the method.
             //
-            methodIdx = memberName.IndexOf(' ');
+            spaceIndex = memberName.IndexOf(' ');
             // A space at index 0 is not treated as a separator, so the whole name is used as the
             // member name.
-            if(methodIdx > 0)
+            if(spaceIndex > 0)
             {
-                mem_offset = methodIdx +1;
-                typeNumber = memberName.Substring(mem_offset);
-                sCpos = typeNumber;
-                memberName = memberName.Substring(0, methodIdx);
+                typeNumber = memberName.Substring(spaceIndex + 1);
+                typeList = typeNumber;
+                memberName = memberName.Substring(0, spaceIndex);
             }
 
-            findFlags = BindingFlags.Static | BindingFlags.Instance | BindingFlags.Public | BindingFlags.InvokeMethod; ;
+            findFlags = BindingFlags.Static | BindingFlags.Instance | BindingFlags.Public | BindingFlags.InvokeMethod;
 
             method = null;
 
@@ -418,28 +414,26 @@ namespace TorraVo
             
             // A bracketed suffix selects the overload by parameter types. Any other suffix is kept
             // in typeNumber for the metadata-token lookup.
-            if (sCpos != null && sCpos.StartsWith("("))
+            if (typeList != null && typeList.StartsWith("("))
             {
                 // We need to parse the string encoding the types of the parameters.
                 // The string is a semicolon or comma delimited list of type names or System.TypeCode numbers.
                 separators = new char[] { ';' };
                 // trim the brackets
-                sCpos = sCpos.Substring(1, sCpos.Length - 2);
+                typeList = typeList.Substring(1, typeList.Length - 2);
 
-                if (sCpos.Length > 0)
+                if (typeList.Length > 0)
                 {
-                    ssParams = sCpos.Split(separators);
+                    typeNames = typeList.Split(separators);
                     // The list is split on ';' first and retried with ','. It is rejected only
                     // when neither split yields exactly one entry per argument.
-                    if (ssParams.Length != methodArgCount)
+                    if (typeNames.Length != methodArgCount)
                     {
                         separators = new char[] { ',' };
-                        ssParams = sCpos.Split(separators);
-                        if (ssParams.Length != methodArgCount)
+                        typeNames = typeList.Split(separators);
+                        if (typeNames.Length != methodArgCount)
                         {
-                            e = ReportError(null, 0x38F0, null, "Parameter type and number mismatch");
-
-                            return e;
+                            return ReportError(null, 0x38F0, null, "Parameter type and number mismatch");
                         }
                     }
                     // Make a list of the types of the parameters.
@@ -448,10 +442,10 @@ namespace TorraVo
                         // An entry that is not a resolvable type name is parsed as a
                         // System.TypeCode number. For example, "9" becomes Int32 and resolves to
                         // System.Int32. Non-numeric text makes Int32.Parse throw.
-                        aTypeList[index] = System.Type.GetType(ssParams[index]);
+                        aTypeList[index] = System.Type.GetType(typeNames[index]);
                         if (aTypeList[index] == null)
                         {
-                            typeNumber = System.Enum.GetName(typeof(System.TypeCode), System.Int32.Parse(ssParams[index]));
+                            typeNumber = System.Enum.GetName(typeof(System.TypeCode), System.Int32.Parse(typeNames[index]));
                             if (typeNumber != null)
                             {
                                 aTypeList[index] = System.Type.GetType("System." + typeNumber);
@@ -502,15 +496,14 @@ namespace TorraVo
                 }
                 if (method != null)
                 {
-                     paramInfos = null;
                     paramInfos = method.GetParameters();
 
                     // This path assumes the chosen method has at least methodArgCount parameters
                     // and converts each argument to the declared parameter type.
-                    for (iResult = 0; iResult < methodArgCount; ++iResult)
+                    for (index = 0; index < methodArgCount; ++index)
                     {
                         // Create the parameters.
-                        converter.FromDskParam(ref aArgs[iResult], paramInfos[iResult].ParameterType, *((int*)pParams + 4 + 3 + iResult));
+                        converter.FromDskParam(ref aArgs[index], paramInfos[index].ParameterType, *((int*)pParams + 4 + 3 + index));
                     }
                 }
             }
@@ -540,12 +533,12 @@ namespace TorraVo
                 // Copy back all the by-reference parameters.
                 for (index = 0; index < methodArgCount; ++index)
                 {
-                    param1 = (DskParam*)*((int*)pParams + 4 + 3 + index);
-                    // Only parameters whose byte at offset 2 is 2 or 3 are written back, so
+                    param = (DskParam*)*((int*)pParams + 4 + 3 + index);
+                    // Only parameters whose usage is 2 or 3 are written back, so
                     // changes made by the method to by-reference arguments reach the host.
-                    if ((*((byte*)param1 + 2) == 2) || (*((byte*)param1 + 2) == 3))
+                    if ((param->usage == 2) || (param->usage == 3))
                     {
-                        converter.ToDskParam(aArgs[index], param1);
+                        converter.ToDskParam(aArgs[index], param);
                     }
                 }
 
