@@ -94,7 +94,6 @@ namespace TorraVo
                 return null;
             }
 
-            obj = null;
             IntPtr p = IntPtr.Zero;
             try
             {

@@ -11,7 +11,7 @@ namespace TorraVo
         /// </summary>
         public unsafe StringConverter(sbyte* pStr)
         {
-            this.ptrStr = (IntPtr)(void*)pStr;
+            this.ptrStr = (IntPtr)pStr;
             this.sysStr = Marshal.PtrToStringAnsi(this.ptrStr);
         }
 
@@ -25,14 +25,12 @@ namespace TorraVo
 
         public static unsafe string CharacterToString(sbyte* pInStr)
         {
-            string str = Marshal.PtrToStringAnsi((IntPtr)(void*)pInStr);
-            return str;
+            return Marshal.PtrToStringAnsi((IntPtr)pInStr);
         }
 
         public unsafe sbyte* AsCharacter()
         {
-            sbyte* e = (sbyte*)(void*)(IntPtr)this.ptrStr;
-            return e;
+            return (sbyte*)(void*)this.ptrStr;
         }
 
         public string AsString()

@@ -16,7 +16,7 @@ namespace std
             *((int*) (((byte*) target) + 0x10)) = 0;
             *((int*) (((byte*) target) + 20)) = 0;
             Module1.Reset(target, false, 0);
-            Module1.Assign(target, source, (uint) 0, Module1.Remainder);
+            Module1.Assign(target, source, 0, Module1.Remainder);
         }
 
         [SpecialName]
